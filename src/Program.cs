@@ -172,7 +172,7 @@ namespace RDB
             for ( int i = 0 ; i < names.Length ; i++ )
             {
                 FileInfo fi = new FileInfo ( names[i] );
-                ItemHeader s = new ItemHeader ( names[i].Remove ( 0 , src.Length ).Trim ( '\\' ) , length , fi.Length );
+                ItemHeader s = new ItemHeader ( names[i].Remove ( 0 , src.Length ).Trim ( Path.DirectorySeparatorChar ) , length , fi.Length );
                 s.SrcPath = names[i];
 
                 WL ( ConsoleColor.Green , string.Format ( "[{0:G8}/{1:G8}] {2}" , i + 1 , names.Length , s.FileName ) );
