@@ -91,59 +91,64 @@ namespace RDB
                 return;
             }
 
-            string head = ReadString ( ( Stream ) stream , 16 );
-            if ( head != "531E98204F8542F0" )
+            try
             {
-                WL ( ConsoleColor.Red , "错误：无法识别的文件类型！" );
-                return;
-            }
-
-            int itemCount = ReadInt32 ( stream );
-            long itemInfoOffset = ReadInt64 ( stream );
-            long dataOffset = ReadInt64 ( stream );
-
-            long realDataOffset = dataOffset + itemInfoOffset;
-
-            WL ( ConsoleColor.Yellow , string.Format ( "文件数：{0:N0}, 索引区数据偏移：0x{1:X8}, 文件区数据偏移：0x{2:X8}" , itemCount , itemInfoOffset , realDataOffset ) );
-
-
-            WL ( ConsoleColor.Green , "正在读取索引..." );
-            List<ItemHeader> items = new List<ItemHeader> ( itemCount );
-
-            stream.Seek ( itemInfoOffset , SeekOrigin.Begin );
-            for ( int i = 0 ; i < itemCount ; i++ )
-            {
-                items.Add ( new ItemHeader ( ReadString ( ( Stream ) stream ) , ReadInt64 ( stream ) , ReadInt64 ( stream ) ) );
-                WL ( ConsoleColor.Green , string.Format ( "[{0:G8}/{1:G8}] {2}" , i + 1 , itemCount , items[items.Count - 1].FileName ) );
-            }
-            WL ();
-
-            WL ( ConsoleColor.Green , "正在展开文件..." );
-
-            string baseDir = Path.GetFullPath ( target );
-            if ( !baseDir.EndsWith ( Path.DirectorySeparatorChar.ToString () ) )
-                baseDir += Path.DirectorySeparatorChar;
-
-            for ( int i = 0 ; i < items.Count ; i++ )
-            {
-                ItemHeader s = items[i];
-
-                WL ( ConsoleColor.Green , string.Format ( "[{0:G8}/{1:G8}] {2} ({3:N0} 字节)" , i + 1 , itemCount , s.FileName , s.FileLength ) );
-                byte[] buffer = new byte[s.FileLength];
-                stream.Read ( buffer , 0 , buffer.Length );
-
-                string fileName = Path.GetFullPath ( Path.Combine ( target , s.FileName ) );
-                if ( !fileName.StartsWith ( baseDir , StringComparison.OrdinalIgnoreCase ) )
+                string head = ReadString ( ( Stream ) stream , 16 );
+                if ( head != "531E98204F8542F0" )
                 {
-                    WL ( ConsoleColor.Red , "错误：文件路径不在解包目录内，已跳过：" + s.FileName );
-                    continue;
+                    WL ( ConsoleColor.Red , "错误：无法识别的文件类型！" );
+                    return;
                 }
-                Directory.CreateDirectory ( Path.GetDirectoryName ( fileName ) );
 
-                File.WriteAllBytes ( fileName , buffer );
+                int itemCount = ReadInt32 ( stream );
+                long itemInfoOffset = ReadInt64 ( stream );
+                long dataOffset = ReadInt64 ( stream );
+
+                long realDataOffset = dataOffset + itemInfoOffset;
+
+                WL ( ConsoleColor.Yellow , string.Format ( "文件数：{0:N0}, 索引区数据偏移：0x{1:X8}, 文件区数据偏移：0x{2:X8}" , itemCount , itemInfoOffset , realDataOffset ) );
+
+
+                WL ( ConsoleColor.Green , "正在读取索引..." );
+                List<ItemHeader> items = new List<ItemHeader> ( itemCount );
+
+                stream.Seek ( itemInfoOffset , SeekOrigin.Begin );
+                for ( int i = 0 ; i < itemCount ; i++ )
+                {
+                    items.Add ( new ItemHeader ( ReadString ( ( Stream ) stream ) , ReadInt64 ( stream ) , ReadInt64 ( stream ) ) );
+                    WL ( ConsoleColor.Green , string.Format ( "[{0:G8}/{1:G8}] {2}" , i + 1 , itemCount , items[items.Count - 1].FileName ) );
+                }
+                WL ();
+
+                WL ( ConsoleColor.Green , "正在展开文件..." );
+
+                string baseDir = Path.GetFullPath ( target );
+                if ( !baseDir.EndsWith ( Path.DirectorySeparatorChar.ToString () ) )
+                    baseDir += Path.DirectorySeparatorChar;
+
+                for ( int i = 0 ; i < items.Count ; i++ )
+                {
+                    ItemHeader s = items[i];
+
+                    WL ( ConsoleColor.Green , string.Format ( "[{0:G8}/{1:G8}] {2} ({3:N0} 字节)" , i + 1 , itemCount , s.FileName , s.FileLength ) );
+                    byte[] buffer = new byte[s.FileLength];
+                    stream.Read ( buffer , 0 , buffer.Length );
+
+                    string fileName = Path.GetFullPath ( Path.Combine ( target , s.FileName ) );
+                    if ( !fileName.StartsWith ( baseDir , StringComparison.OrdinalIgnoreCase ) )
+                    {
+                        WL ( ConsoleColor.Red , "错误：文件路径不在解包目录内，已跳过：" + s.FileName );
+                        continue;
+                    }
+                    Directory.CreateDirectory ( Path.GetDirectoryName ( fileName ) );
+
+                    File.WriteAllBytes ( fileName , buffer );
+                }
             }
-
-            stream.Close ();
+            finally
+            {
+                stream.Close ();
+            }
 
             WL ();
             WL ( ConsoleColor.Yellow , "解包完成" );
@@ -153,7 +158,7 @@ namespace RDB
         {
             if ( string.IsNullOrEmpty ( target ) )
             {
-                target = src + ".rdb";
+                target = Path.TrimEndingDirectorySeparator ( src ) + ".rdb";
             }
 
             string targetDir = Path.GetDirectoryName ( target );
@@ -204,37 +209,42 @@ namespace RDB
                 return;
             }
 
-            WriteAsciiString ( stream , "531E98204F8542F0" );
-            Write ( ( Stream ) stream , ( int ) items.Count );
-
-            Write ( ( Stream ) stream , itemOffset );
-            Write ( ( Stream ) stream , headerSize );
-
-            WL ( ConsoleColor.Yellow , "正在写入文件索引...." );
-            for ( int i = 0 ; i < items.Count ; i++ )
+            try
             {
-                ItemHeader s = items[i];
+                WriteAsciiString ( stream , "531E98204F8542F0" );
+                Write ( ( Stream ) stream , ( int ) items.Count );
 
-                WriteUnicodeStringNoGap ( stream , s.FileName );
-                Write ( ( Stream ) stream , s.DataOffset );
-                Write ( ( Stream ) stream , s.FileLength );
+                Write ( ( Stream ) stream , itemOffset );
+                Write ( ( Stream ) stream , headerSize );
 
-                WL ( ConsoleColor.Green , string.Format ( "[{0:G8}/{1:G8}] {2}" , i + 1 , items.Count , s.FileName ) );
+                WL ( ConsoleColor.Yellow , "正在写入文件索引...." );
+                for ( int i = 0 ; i < items.Count ; i++ )
+                {
+                    ItemHeader s = items[i];
+
+                    WriteUnicodeStringNoGap ( stream , s.FileName );
+                    Write ( ( Stream ) stream , s.DataOffset );
+                    Write ( ( Stream ) stream , s.FileLength );
+
+                    WL ( ConsoleColor.Green , string.Format ( "[{0:G8}/{1:G8}] {2}" , i + 1 , items.Count , s.FileName ) );
+                }
+                WL ();
+
+                WL ( ConsoleColor.Yellow , "正在写入文件数据...." );
+                for ( int i = 0 ; i < items.Count ; i++ )
+                {
+                    ItemHeader s = items[i];
+                    byte[] buffer = File.ReadAllBytes ( s.SrcPath );
+                    stream.Write ( buffer , 0 , buffer.Length );
+
+                    WL ( ConsoleColor.Green , string.Format ( "[{0:G8}/{1:G8}] {2} ({3:N0} 字节)" , i + 1 , items.Count , s.FileName , s.FileLength ) );
+                }
+                WL ();
             }
-            WL ();
-
-            WL ( ConsoleColor.Yellow , "正在写入文件数据...." );
-            for ( int i = 0 ; i < items.Count ; i++ )
+            finally
             {
-                ItemHeader s = items[i];
-                byte[] buffer = File.ReadAllBytes ( s.SrcPath );
-                stream.Write ( buffer , 0 , buffer.Length );
-
-                WL ( ConsoleColor.Green , string.Format ( "[{0:G8}/{1:G8}] {2} ({3:N0} 字节)" , i + 1 , items.Count , s.FileName , s.FileLength ) );
+                stream.Close ();
             }
-            WL ();
-
-            stream.Close ();
 
             WL ( ConsoleColor.Yellow , "打包完成" );
         }

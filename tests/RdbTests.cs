@@ -55,6 +55,11 @@ namespace RDB.Tests
 
             Run ( "d" , "new/dir/name.rdb" );
             Assert.Equal ( bytes , File.ReadAllBytes ( Path.Combine ( dir , "new/dir/name.rdb" ) ) );
+
+            //源目录以分隔符结尾时，包文件仍写在源目录旁边
+            File.Delete ( Path.Combine ( dir , "d.rdb" ) );
+            Run ( "d" + Path.DirectorySeparatorChar );
+            Assert.Equal ( bytes , File.ReadAllBytes ( Path.Combine ( dir , "d.rdb" ) ) );
         }
 
         [Fact]
