@@ -93,7 +93,7 @@ namespace RDB
 
             try
             {
-                string head = ReadString ( ( Stream ) stream , 16 );
+                string head = ReadString ( stream , 16 );
                 if ( head != "531E98204F8542F0" )
                 {
                     WL ( ConsoleColor.Red , "错误：无法识别的文件类型！" );
@@ -115,7 +115,7 @@ namespace RDB
                 stream.Seek ( itemInfoOffset , SeekOrigin.Begin );
                 for ( int i = 0 ; i < itemCount ; i++ )
                 {
-                    items.Add ( new ItemHeader ( ReadString ( ( Stream ) stream ) , ReadInt64 ( stream ) , ReadInt64 ( stream ) ) );
+                    items.Add ( new ItemHeader ( ReadString ( stream ) , ReadInt64 ( stream ) , ReadInt64 ( stream ) ) );
                     WL ( ConsoleColor.Green , string.Format ( "[{0:G8}/{1:G8}] {2}" , i + 1 , itemCount , items[items.Count - 1].FileName ) );
                 }
                 WL ();
@@ -212,10 +212,10 @@ namespace RDB
             try
             {
                 WriteAsciiString ( stream , "531E98204F8542F0" );
-                Write ( ( Stream ) stream , ( int ) items.Count );
+                Write ( stream , items.Count );
 
-                Write ( ( Stream ) stream , itemOffset );
-                Write ( ( Stream ) stream , headerSize );
+                Write ( stream , itemOffset );
+                Write ( stream , headerSize );
 
                 WL ( ConsoleColor.Yellow , "正在写入文件索引...." );
                 for ( int i = 0 ; i < items.Count ; i++ )
@@ -223,8 +223,8 @@ namespace RDB
                     ItemHeader s = items[i];
 
                     WriteUnicodeStringNoGap ( stream , s.FileName );
-                    Write ( ( Stream ) stream , s.DataOffset );
-                    Write ( ( Stream ) stream , s.FileLength );
+                    Write ( stream , s.DataOffset );
+                    Write ( stream , s.FileLength );
 
                     WL ( ConsoleColor.Green , string.Format ( "[{0:G8}/{1:G8}] {2}" , i + 1 , items.Count , s.FileName ) );
                 }
