@@ -222,7 +222,7 @@ namespace RDB
                 {
                     ItemHeader s = items[i];
 
-                    WriteUnicodeStringNoGap ( stream , s.FileName );
+                    WriteZeroTerminatedUnicodeString ( stream , s.FileName );
                     Write ( stream , s.DataOffset );
                     Write ( stream , s.FileLength );
 
@@ -295,7 +295,7 @@ namespace RDB
             stream.Write ( bytes , 0 , bytes.Length );
         }
 
-        private static void WriteUnicodeStringNoGap ( Stream stream , string text )
+        private static void WriteZeroTerminatedUnicodeString ( Stream stream , string text )
         {
             byte[] bytes = Encoding.Unicode.GetBytes ( text );
             stream.Write ( bytes , 0 , bytes.Length );
