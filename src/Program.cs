@@ -263,7 +263,7 @@ namespace RDB
             List<byte> bytes = new List<byte> ( 256 );
             byte[] buffer = new byte[2];
 
-            while ( stream.Read ( buffer , 0 , 2 ) == 2 && ! ( buffer[0] == 0 && buffer[1] == 0 ) )
+            while ( stream.Read ( buffer , 0 , buffer.Length ) == buffer.Length && ! ( buffer[0] == 0 && buffer[1] == 0 ) )
             {
                 bytes.AddRange ( buffer );
             }
